@@ -69,7 +69,7 @@ public static class PublishCommand
                     context.ParseResult.GetValueForOption(channelOption) ?? "Stable",
                     context.ParseResult.GetValueForOption(publishNowOption));
 
-                Console.WriteLine($"Published successfully!");
+                Console.WriteLine("Published successfully!");
                 Console.WriteLine($"  Artifact ID: {result.ArtifactId}");
                 Console.WriteLine($"  SHA-256:     {result.Sha256}");
             }

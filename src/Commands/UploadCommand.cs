@@ -48,8 +48,7 @@ public static class UploadCommand
                 return;
             }
 
-            var fileSize = file.Length;
-            Console.WriteLine($"Uploading {file.Name} ({fileSize / 1024.0:F0} KB)...");
+            Console.WriteLine($"Uploading {file.Name} ({file.Length / 1024.0:F0} KB)...");
 
             try
             {
@@ -60,7 +59,7 @@ public static class UploadCommand
                     context.ParseResult.GetValueForOption(formatOption)!,
                     file.FullName);
 
-                Console.WriteLine($"Uploaded successfully!");
+                Console.WriteLine("Uploaded successfully!");
                 Console.WriteLine($"  Artifact ID: {result.ArtifactId}");
                 Console.WriteLine($"  SHA-256:     {result.Sha256}");
             }
